@@ -24,7 +24,7 @@ namespace ComData
         public SqlDataReader ExecuteDataReader(string sql)
         {
             SqlDataReader reader = null;
-            conn = new SqlConnection(conStr);
+            SqlConnection conn = new SqlConnection(conStr);
             SqlCommand cmd = new SqlCommand(sql, conn);
             conn.Open();
             // With CloseConnection, closing the reader also closes its connection, so the caller
@@ -37,7 +37,7 @@ namespace ComData
         {
             object obj = null;
 
-            conn = new SqlConnection(conStr);
+            SqlConnection conn = new SqlConnection(conStr);
             SqlCommand cmd = new SqlCommand(sql, conn);
             conn.Open();
             try
@@ -57,7 +57,7 @@ namespace ComData
         {
             DataTable dt = new DataTable();
 
-            using (conn = new SqlConnection(conStr))
+            using (SqlConnection conn = new SqlConnection(conStr))
             {
                 SqlCommand cmd = new SqlCommand(sql, conn);
                 SqlDataAdapter da = new SqlDataAdapter(cmd);
@@ -74,7 +74,7 @@ namespace ComData
         public DataSet ExecuteDataSet(string sql)
         {
             DataSet ds = new DataSet();
-            using (conn = new SqlConnection(conStr))
+            using (SqlConnection conn = new SqlConnection(conStr))
             {
                 SqlCommand cmd = new SqlCommand(sql, conn);
                 SqlDataAdapter da = new SqlDataAdapter(cmd);
@@ -91,7 +91,7 @@ namespace ComData
         public void ExecuteNonQuery(string sql)
         {
 
-            using (conn = new SqlConnection(conStr))
+            using (SqlConnection conn = new SqlConnection(conStr))
             {
                 SqlCommand cmd = new SqlCommand(sql, conn);
 
@@ -105,7 +105,7 @@ namespace ComData
         //对存储过程的调用
         public DataTable ExecutePageList(string procedure, ICollection<ParamInfo> paramInfos)
         {
-            conn = new SqlConnection(conStr);
+            SqlConnection conn = new SqlConnection(conStr);
             SqlCommand cmd = new SqlCommand();
             cmd.CommandText = procedure;
             cmd.Connection = conn;
@@ -149,10 +149,5 @@ namespace ComData
         /// </summary>
         private static readonly string conStr =ConfigurationSettings.AppSettings["conStr"].ToString();
         private static DB _db = null;
-        /// <summary>
-        /// Every method assigns a new connection to this single field, so it only refers to the
-        /// connection of the most recent call.
-        /// </summary>
-        private SqlConnection conn = null;
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Data.SqlClient;
+using System.Threading;
 using ComData;
 using Xunit;
 
@@ -31,7 +32,11 @@ public class DBTests
     [Fact]
     public void ReaderStreamsRows()
     {
+        var other = new Thread(() => db.ExecuteNonQuery("SELECT pg_sleep(0.5)"));
+        other.Start();
+        Thread.Sleep(100);
         using var reader = db.ExecuteDataReader("SELECT name FROM t WHERE id = 3");
+        other.Join();
         Assert.True(reader.Read());
         Assert.Equal("c", reader[0]);
     }

@@ -94,7 +94,7 @@ static void Run(NpgsqlCommand cmd, BinaryWriter w)
             w.Write((byte)0xD1);
             for (int i = 0; i < size.Length; i++)
             {
-                object v = rd.GetValue(i);
+                object v = rd.GetValue(i) ?? DBNull.Value;
                 byte[] bytes = v is DBNull ? [] : size[i] > 0
                     ? BitConverter.GetBytes(Convert.ToInt64(v))[..size[i]] : Encoding.Unicode.GetBytes(v.ToString());
                 if (size[i] > 0) w.Write((byte)bytes.Length);
