@@ -23,14 +23,12 @@ namespace ComData
         //返回SqlDataReader
         public SqlDataReader ExecuteDataReader(string sql)
         {
-            SqlDataReader reader = null;
             SqlConnection conn = new SqlConnection(conStr);
             SqlCommand cmd = new SqlCommand(sql, conn);
             conn.Open();
             // With CloseConnection, closing the reader also closes its connection, so the caller
             // must close or dispose the reader or the connection stays open.
-            reader = cmd.ExecuteReader(CommandBehavior.CloseConnection);
-            return reader;
+            return cmd.ExecuteReader(CommandBehavior.CloseConnection);
         }
         //返回一个首行第一列值
         public object ExecuteScalar(string sql)
